@@ -23,7 +23,8 @@ public abstract class GameTest
     static GameTest()
     {
         Console.SetOut(log);
-        File.Delete("BepInEx/config/gardero.FurnitureAnywhere.cfg");
+        // a cfg file from an earlier run would hide the defaults
+        if (Directory.Exists("BepInEx")) Directory.Delete("BepInEx", true);
         Chainloader.LoadPlugins(typeof(PersistentTerminal.Plugin).Assembly, typeof(Plugin).Assembly);
         StartLog = log.ToString();
     }

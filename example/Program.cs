@@ -103,7 +103,7 @@ for (string line; (line = Console.ReadLine()) != null;)
                 break;
         }
     }
-    catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException) { show = () => usage; }
+    catch (Exception e) when (e is FormatException or IndexOutOfRangeException or OverflowException) { show = () => usage; }
     Engine.RunFrame();
     Console.WriteLine(show());
 }

@@ -196,11 +196,13 @@ namespace UnityEngine
             foreach (var c in Colliders(layerMask, queryTriggerInteraction))
             {
                 Bounds b = c.bounds;
+                Vector3 lo = b.min, hi = b.max;
                 float enter = float.NegativeInfinity, exit = maxDistance;
                 for (int i = 0; i < 3; i++)
                 {
-                    float o = origin[i], d = direction[i], t1 = (b.min[i] - o) / d, t2 = (b.max[i] - o) / d;
-                    if (d == 0f) { if (o <= b.min[i] || o >= b.max[i]) exit = -1f; continue; }
+                    float o = origin[i], d = direction[i];
+                    if (d == 0f) { if (o <= lo[i] || o >= hi[i]) exit = -1f; continue; }
+                    float t1 = (lo[i] - o) / d, t2 = (hi[i] - o) / d;
                     enter = Math.Max(enter, Math.Min(t1, t2));
                     exit = Math.Min(exit, Math.Max(t1, t2));
                 }

@@ -31,7 +31,7 @@ namespace FurnitureAnywhere
                 "Lets you place furniture on the outside of the ship too, like the catwalk and the roof. The host's setting is used.");
             // Default off. It only takes effect while outside placement is on.
             OnTerrain = Config.Bind("General", "Place on terrain", false,
-                "Lets you place furniture anywhere near the ship, even on the ground (up to " + 30f + " m away). It still moves with the ship. The host's setting is used.");
+                "Lets you place furniture anywhere near the ship, even on the ground (up to 30 m away). It still moves with the ship. The host's setting is used.");
 
             var harmony = new Harmony(Guid);
             // Patches and PersistentTerminalCompat log their own failures rather than stopping

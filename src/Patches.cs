@@ -79,11 +79,11 @@ namespace FurnitureAnywhere
         // One failed lookup, transpiler or missing method must stay contained: leave
         // the vanilla instructions in place rather than letting a patch exception
         // surface into the game (this mod must never crash the game, only log).
-        static void Patch(Harmony h, string what, MethodBase target,
-            string prefix = null, string postfix = null, string transpiler = null)
+        internal static void Patch(Harmony h, string what, MethodBase target,
+            string prefix = null, string postfix = null, string transpiler = null, Type patches = null)
         {
             // A null name means no patch of that kind.
-            static HarmonyMethod M(string n) => n == null ? null : new HarmonyMethod(typeof(Patches), n);
+            HarmonyMethod M(string n) => n == null ? null : new HarmonyMethod(patches ?? typeof(Patches), n);
             try
             {
                 // AccessTools returns null for a missing method; thrown so it takes the same log

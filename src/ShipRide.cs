@@ -10,19 +10,8 @@ namespace FurnitureAnywhere
     internal static class ShipRide
     {
         public static void Apply(Harmony h)
-        {
-            try
-            {
-                var m = AccessTools.Method(typeof(PlayerControllerB), "Update");
-                if (m == null) throw new MissingMethodException("game method not found");
-                h.Patch(m, postfix: new HarmonyMethod(typeof(ShipRide), nameof(Postfix)));
-            }
-            catch (Exception e)
-            {
-                DiagnosticsTelemetry.Errors++;
-                Plugin.Log.LogWarning("Couldn't set up \"ride on the ship's outside\", that part stays vanilla: " + e.Message);
-            }
-        }
+            => Patches.Patch(h, "ride on the ship's outside", AccessTools.Method(typeof(PlayerControllerB), "Update"),
+                postfix: nameof(Postfix), patches: typeof(ShipRide));
 
         // after the game's own update has set isInElevator for this frame
         static void Postfix(PlayerControllerB __instance)
